@@ -159,6 +159,7 @@ public class BootstrapWinService : ServiceBase
     private void InitializeComponent()
     {
         this.ServiceName = "vRASoftwareAgentBootstrap";
+        this.CanShutdown = true;
     }
 }
 }
