@@ -16,7 +16,7 @@ internal static class Program
         bool passwordArg = false;
         bool localsystemArg = false;
 
-        int line;
+        int argIndex;
 
         if (args.Length == 0)
         {
@@ -53,19 +53,19 @@ internal static class Program
         }
         else if (args.Length >= 2 && "/install" == args[0])
         {
-            for (line = 1; (!localsystemArg && line < args.Length); ++line)
+            for (argIndex = 1; (!localsystemArg && argIndex < args.Length); ++argIndex)
             {
-                localsystemArg = args[line].Equals("/localsystem");
+                localsystemArg = args[argIndex].Equals("/localsystem");
             }
 
-            for (line = 1; (!userNameArg && line < args.Length); ++line)
+            for (argIndex = 1; (!userNameArg && argIndex < args.Length); ++argIndex)
             {
-                userNameArg = args[line].StartsWith("/username=");
+                userNameArg = args[argIndex].StartsWith("/username=");
             }
 
-            for (line = 1; (!passwordArg && line < args.Length); ++line)
+            for (argIndex = 1; (!passwordArg && argIndex < args.Length); ++argIndex)
             {
-                passwordArg = args[line].StartsWith("/password=");
+                passwordArg = args[argIndex].StartsWith("/password=");
             }
         }
 
