@@ -100,10 +100,8 @@ public class BootstrapWinService : ServiceBase
         try
         {
             String psScriptPath = Path.Combine(Path.GetPathRoot(Environment.SystemDirectory), VMWAPPD_AGENT_BOOTSTRAP_SCRIPT);
-            string arguments = POWERSHELL_ARG + psScriptPath;
-            string fileName = POWERSHELL_EXE;
 
-            LaunchProcess(fileName, arguments);
+            LaunchProcess(POWERSHELL_EXE, POWERSHELL_ARG + psScriptPath);
         }
         catch(Exception e)
         {
