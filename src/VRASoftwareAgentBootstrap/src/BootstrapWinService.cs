@@ -9,7 +9,7 @@ using System.IO;
 namespace EvteTo.Darwin.BootstrapWin
 {
 /// <summary>
-/// Bootswrap service process that kicks off a powershell process by passing it a ps1 script as an argument.
+/// Bootstrap service process that kicks off a powershell process by passing it a ps1 script as an argument.
 /// </summary>
 public class BootstrapWinService : ServiceBase
 {
